@@ -1,0 +1,80 @@
+using DriverDownloader.utils;
+using System;
+using System.Threading;
+
+namespace DriverDownloader
+{
+	/// <summary>
+	/// Each Start gets a new guid, and its thread runs while that guid is current. Stop replaces
+	/// the guid and waits for the thread's heartbeat to go stale.
+	/// </summary>
+	public static class TaskLog
+	{
+		static string sgTaskGuid = Guid.NewGuid().ToString();
+		static DateTime sgLastCheckTime = new DateTime(1970, 1, 1);
+
+		const int WAITTING_MILLISECONDS = 200;
+		const int MAX_WAITTING_MILLISECONDS = 3000;
+		const int CHECK_ROUNDS = 15;
+		/// <summary>
+		/// The heartbeat is stamped every 200 ms and reset to 1970 on exit.
+		/// </summary>
+		static bool SgIsRunning
+		{
+			get
+			{
+				return (DateTime.Now.Subtract(sgLastCheckTime).TotalMilliseconds < MAX_WAITTING_MILLISECONDS);
+			}
+		}
+
+		public static void Start()
+		{
+			LogUtil.Info($"start log recording");
+
+			sgTaskGuid = Guid.NewGuid().ToString();
+			sgLastCheckTime = DateTime.Now;
+			new Thread(() =>
+			{
+				string taskGuid = sgTaskGuid;
+				while (taskGuid == sgTaskGuid)
+				{
+					Thread.Sleep(50);
+					string errMsg;
+					if (!LogUtil.Flush(out errMsg))
+					{
+						UIUtil.ShowNoWarpTipsFormCenterScreen(Resources.Strings.WriteLogFail);
+						System.Windows.Application.Current.Shutdown();
+					}
+
+					// 15 rounds of 200 ms give a flush about every 3 s.
+					for (int i = 0; i < CHECK_ROUNDS; ++i)
+					{
+						Thread.Sleep(WAITTING_MILLISECONDS);
+						if (taskGuid != sgTaskGuid)
+						{
+							break;
+						}
+						sgLastCheckTime = DateTime.Now;
+					}
+				}
+				sgLastCheckTime = new DateTime(1970, 1, 1);
+			}) 
+			{ IsBackground = true }.Start();
+		}
+
+		public static void Stop()
+		{
+			Guid guid = Guid.NewGuid();
+			sgTaskGuid = guid.ToString();
+			while (SgIsRunning)
+			{
+				Thread.Sleep(WAITTING_MILLISECONDS);
+			}
+			string errMsg;
+			if (!LogUtil.Flush(out errMsg))
+			{
+				UIUtil.ShowNoWarpTipsFormCenterScreen(Resources.Strings.WriteLogFail);
+			}
+		}
+	}
+}
