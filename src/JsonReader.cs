@@ -209,7 +209,8 @@ namespace DriverDownloader
                 return;
             }
 
-            // Setting gEof makes the next Read rebuild the symbol stack.
+            // The input has ended, so every later Read returns false.
+            gIsEmpty = true;
             gEof = true;
             gReader?.Close();
             gReader = null;
