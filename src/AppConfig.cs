@@ -4,6 +4,7 @@ using System.Xml;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using DriverDownloader.Config;
 
 namespace DriverDownloader
 {
