@@ -30,6 +30,9 @@ namespace DriverDownloader
             AgreeTextButton.AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(AgreeTextButton_MouseLeftButtonDown), true);
             AgreeTextButton.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler(AgreeTextButton_MouseLeftButtonUp), true);
 
+            StopButton.AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(StopButton_MouseLeftButtonDown), true);
+            StopButton.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler(StopButton_MouseLeftButtonUp), true);
+
             InitVersion();
         }
 

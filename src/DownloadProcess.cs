@@ -498,7 +498,7 @@ namespace DriverDownloader
 			}
 			else
 			{
-				errMsg = $"failed to check the certificate of {di.gAppName}: {errMsg}";
+				LogUtil.Error($"failed to check the certificate of {di.gAppName}: {errMsg}");
 				return false;
 			}
 		}

@@ -161,7 +161,7 @@ namespace DriverDownloader
                 {
                     if (gDriverTip.gCurTotalSize > 0)
                     {
-                        ratio = gDriverTip.gCurSaveSize * 100 / gDriverTip.gCurTotalSize;
+                        ratio = (long)(gDriverTip.gCurSaveSize * 100 / gDriverTip.gCurTotalSize);
                     }
                 }
                 this.tbPercent.Text = Strings.AlreadyDoneProgress + " " + ratio + "%";
