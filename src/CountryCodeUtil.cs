@@ -109,13 +109,13 @@ namespace DriverDownloader
                             }
                             string oem = oemInfoArr[0].Trim();
                             //OEM ex:[NK_CFG]HPK_CFG[-]CN[_]PTJ1[-]S10J[-]1.0
-                            if (oem.Length < 9)
+                            if (oem.Length < 20)
                             {
                                 return null;
                             }
                             // Only the first OEM string is used. The region is its characters at
-                            // indexes 7 and 8, and strings shorter than 9 characters give null.
-                            return oem.Substring(7, 2);  // 返回从OEM中提取的地区编码
+                            // indexes 18 and 19, and strings shorter than 20 characters give null.
+                            return oem.Substring(18, 2);  // 返回从OEM中提取的地区编码
                         }
                     }
                 }
