@@ -103,35 +103,28 @@ namespace DriverDownloader
 
         public static bool TryGetString(JsonObject json, string key, out string value)
         {
-            value = null;
-            if (json == null || !json.ContainsKey(key) || json[key].gType != EJsonToken.String)
-            {
-                return false;
-            }
-            value = (string)json[key].gValue;
-            return true;
+            value = TryGet(json, key, EJsonToken.String, out JsonObject found) ? (string)found.gValue : null;
+            return found != null;
         }
 
         public static bool TryGetInt(JsonObject json, string key, out int value)
         {
-            value = 0;
-            if (json == null || !json.ContainsKey(key) || json[key].gType != EJsonToken.Int)
-            {
-                return false;
-            }
-            value = (int)json[key].gValue;
-            return true;
+            value = TryGet(json, key, EJsonToken.Int, out JsonObject found) ? (int)found.gValue : 0;
+            return found != null;
         }
 
         public static bool TryGetArray(JsonObject json, string key, out JsonObject value)
         {
-            value = null;
-            if (json == null || !json.ContainsKey(key) || json[key].gType != EJsonToken.ArrayStart)
-            {
-                return false;
-            }
-            value = json[key];
-            return true;
+            return TryGet(json, key, EJsonToken.ArrayStart, out value);
+        }
+
+        /// <summary>
+        /// The member key of json, only where it is a value of that kind.
+        /// </summary>
+        private static bool TryGet(JsonObject json, string key, EJsonToken type, out JsonObject value)
+        {
+            value = json != null && json.ContainsKey(key) && json[key].gType == type ? json[key] : null;
+            return value != null;
         }
 
         /// <summary>
