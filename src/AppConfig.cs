@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using DriverDownloader.Config;
+using DriverDownloader.Resources;
 
 namespace DriverDownloader
 {
@@ -295,6 +296,65 @@ namespace DriverDownloader
                 LogUtil.Info("succeed to load " + gComponentsFileName);
                 return true;
             }
+            /// <summary>
+            /// Replaces driverCFG with the one the service offers, through the exchange DriverReptile
+            /// has with it. Status "1" means nothing is newer and keeps the current one, with tip "".
+            /// False gives in tip the text of the step that failed; an update gives
+            /// UpdateConfigurationSuccess.
+            /// </summary>
+            public bool Update(out string tip)
+            {
+                tip = "";
+                if (!DriverReptile.GetComponents(AppConfig.sgConfig.gParam, out JsonObject components, out string errMsg))
+                {
+                    LogUtil.Error("failed to query the version of " + gRootDirName + ": " + errMsg);
+                    tip = Strings.QueryVersionFail;
+                    return false;
+                }
+                if (components == null)
+                {
+                    LogUtil.Info(gRootDirName + " is up to date");
+                    return true;
+                }
+
+                // The first component's file list gives the hash of its update.zip.
+                string url = "";
+                if (components.count == 0 || !JsonObject.TryGetString(components[0], "url", out url) || !url.IsUrlEx())
+                {
+                    LogUtil.Error("failed to read url of the component of " + gRootDirName);
+                    tip = Strings.GetVerificationInfoFail;
+                    return false;
+                }
+                url = url.ReplaceToHttpsEx();
+                DriverInformation info = new DriverInformation();
+                if (!XmlUtil.TryParseXmlFromUrl(url.CombineEx("full/filelist.xml"), out XmlDocument doc, out errMsg)
+                    || !DriverReptile.GetDriverInfoNotForA(doc, info, out errMsg))
+                {
+                    LogUtil.Error("failed to read the file list of " + gRootDirName + ": " + errMsg);
+                    tip = Strings.GetVerificationInfoFail;
+                    return false;
+                }
+
+                HttpResult hr = HttpUtil.Download(url.CombineEx("full/update.zip"), AppConfig.sgUpdateFilePath, null, null);
+                if (!hr.isSuccess || !ValidateUtil.VerifyFileSha256(AppConfig.sgUpdateFilePath, info.gSha256))
+                {
+                    LogUtil.Error("failed to download " + AppConfig.sgUpdateFileName + ": " + (hr.isSuccess ? "sha256 differs" : hr.errMsg));
+                    tip = Strings.GetLatestConfigurationFail;
+                    return false;
+                }
+
+                if (!IOUtil.Uncompress(AppConfig.sgUpdateFilePath, gRootDirPath, out errMsg, true))
+                {
+                    LogUtil.Error("failed to unzip " + AppConfig.sgUpdateFileName + ": " + errMsg);
+                    tip = Strings.UnzipConfigurationFail;
+                    return false;
+                }
+                IOUtil.DeleteFile(AppConfig.sgUpdateFilePath, out errMsg);
+                LogUtil.Info("succeed to update " + gRootDirName);
+                tip = Strings.UpdateConfigurationSuccess;
+                return true;
+            }
+
             /// <summary>
             /// Fails if there are no groups or a group has no children. It also fails if any child
             /// is not a component element, so an XML comment inside a group fails too.

@@ -77,7 +77,7 @@ namespace DriverDownloader
 		/// the caller treats as empty. Status "0" needs a components array, and any other status is
 		/// rejected.
 		/// </summary>
-		bool GetComponents(string postData, out JsonObject components, out string errMsg)
+		internal static bool GetComponents(string postData, out JsonObject components, out string errMsg)
 		{
 			components = null;
 			errMsg = "";
@@ -274,7 +274,7 @@ namespace DriverDownloader
 		/// The first node with spath update.zip wins. A bad sha256 or size there ends the search
 		/// rather than trying later nodes. A match turns on the signature check.
 		/// </summary>
-		bool GetDriverInfoNotForA(XmlDocument doc, DriverInformation info, out string errMsg)
+		internal static bool GetDriverInfoNotForA(XmlDocument doc, DriverInformation info, out string errMsg)
 		{
 			XmlNodeList nodeList = doc.GetElementsByTagName("remotefile");
 			if (nodeList.Count == 0)

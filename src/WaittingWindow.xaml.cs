@@ -9,8 +9,8 @@ namespace DriverDownloader
 {
     /// <summary>
     /// Shown while the start-up work that needs the network runs: the service address, the sale
-    /// region and the driver configuration. It opens MainWindow when all of them succeed, and
-    /// otherwise shows the failing step's tip and shuts the application down.
+    /// region, and the driver configuration's update and load. It opens MainWindow when all of
+    /// them succeed, and otherwise shows the failing step's tip and shuts the application down.
     /// </summary>
     public partial class WaittingWindow : Window
     {
@@ -70,6 +70,16 @@ namespace DriverDownloader
             if (!CountryCodeUtil.gCountrySet.Contains(countryCode))
             {
                 return Strings.NotSupportCurrentCountry;
+            }
+
+            ShowStatus(Strings.CheckingUpdates);
+            if (!AppConfig.sgCFG.Update(out string tip))
+            {
+                return tip;
+            }
+            if (!tip.IsNullOrEmptyEx())
+            {
+                ShowStatus(tip);
             }
 
             ShowStatus(Strings.LoadingDriverInfo);
