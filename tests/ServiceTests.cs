@@ -6,15 +6,17 @@ using System.Linq;
 using System.Security.Cryptography;
 using DriverDownloader;
 using DriverDownloader.Config;
+using DriverDownloader.Resources;
 using Stubs;
 using Xunit;
 
 namespace DriverDownloader.Tests
 {
     /// <summary>
-    /// The download job's work below TaskDownload, against the driver service stand-in.
+    /// The work against the driver service stand-in: the download job below TaskDownload, and the
+    /// configuration update at start.
     /// </summary>
-    public sealed class DownloadTests : IDisposable
+    public sealed class ServiceTests : IDisposable
     {
         const string ServicePath = "/drivertools/v1/components";
 
@@ -39,16 +41,17 @@ namespace DriverDownloader.Tests
         }
 
         /// <summary>
-        /// Writes dir/update.zip, holding an exe, and gives its upper-case SHA-256 and size.
+        /// Writes dir/update.zip, holding one file (by default an exe), and gives its upper-case
+        /// SHA-256 and size.
         /// </summary>
-        internal static (string Sha256, int Size) WritePackage(string dir, string exeName)
+        internal static (string Sha256, int Size) WritePackage(string dir, string entryName, string text = null)
         {
             Directory.CreateDirectory(dir);
             string zipPath = Path.Combine(dir, "update.zip");
             using (ZipArchive archive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
-            using (StreamWriter writer = new StreamWriter(archive.CreateEntry(exeName).Open()))
+            using (StreamWriter writer = new StreamWriter(archive.CreateEntry(entryName).Open()))
             {
-                writer.Write("MZ" + exeName + new string('x', 9000));
+                writer.Write(text ?? "MZ" + entryName + new string('x', 9000));
             }
             byte[] bytes = File.ReadAllBytes(zipPath);
             return (Convert.ToHexString(SHA256.HashData(bytes)), bytes.Length);
@@ -207,6 +210,67 @@ namespace DriverDownloader.Tests
             Assert.Equal("<MachineTypeList/>", File.ReadAllText(Path.Combine(target, "config", "MachineTypeList.xml")));
             Assert.False(File.Exists(Path.Combine(target, "stale.txt")));
             Assert.False(IOUtil.Compress(dir, AppConfig.sgTemp.gDirPath + "\\AB12.rar", out _));
+        }
+
+        [Fact]
+        public void UpdateReplacesDriverCFGWithTheServedOne()
+        {
+            server = StartServer(serverDir);
+            string stale = Path.Combine(AppConfig.sgCFG.gRootDirPath, "stale.txt");
+            Directory.CreateDirectory(AppConfig.sgCFG.gRootDirPath);
+            File.WriteAllText(stale, "old");
+            var package = WritePackage(Path.Combine(serverDir, "1", "full"), "config/Components.xml",
+                "<components><group groupID=\"3\"><component componentID=\"301\" packageName=\"Touchpad\"/></group></components>");
+            WriteFileList(Path.Combine(serverDir, "1", "full", "filelist.xml"), "update.zip", package);
+            // On Windows, the Components.xml that Load reads lies in the folder Update replaces.
+            // Here the program's backslash paths are flat names, so a link joins the two.
+            File.Delete(AppConfig.sgCFG.gComponentsFilePath);
+            File.CreateSymbolicLink(AppConfig.sgCFG.gComponentsFilePath,
+                Path.Combine(AppConfig.sgCFG.gRootDirPath, AppConfig.sgCFG.gConfigDirName, AppConfig.sgCFG.gComponentsFileName));
+            try
+            {
+                Assert.True(AppConfig.sgCFG.Update(out string tip));
+
+                Assert.Equal(Strings.UpdateConfigurationSuccess, tip);
+                Assert.False(File.Exists(stale));
+                Assert.False(File.Exists(AppConfig.sgUpdateFilePath));
+                Assert.True(AppConfig.sgCFG.Load());
+                Assert.Equal("Touchpad", Assert.Single(AppConfig.sgCFG.gComponents).Value.gPackageName);
+            }
+            finally
+            {
+                File.Delete(AppConfig.sgCFG.gComponentsFilePath);
+            }
+        }
+
+        [Fact]
+        public void UpdateKeepsDriverCFGWhenNothingIsNewer()
+        {
+            server = StartServer(serverDir);
+            string current = Path.Combine(AppConfig.sgCFG.gRootDirPath, "current.txt");
+            Directory.CreateDirectory(AppConfig.sgCFG.gRootDirPath);
+            File.WriteAllText(current, "current");
+
+            Assert.True(AppConfig.sgCFG.Update(out string tip));
+
+            Assert.Equal("", tip);
+            Assert.True(File.Exists(current));
+        }
+
+        [Fact]
+        public void UpdateFailsWithoutTheHashOrOnAnotherHash()
+        {
+            server = StartServer(serverDir);
+            string fileList = Path.Combine(serverDir, "1", "full", "filelist.xml");
+            var package = WritePackage(Path.Combine(serverDir, "1", "full"), "config/Components.xml", "<components/>");
+
+            WriteFileList(fileList, "update.zip", ("", package.Size));
+            Assert.False(AppConfig.sgCFG.Update(out string tip));
+            Assert.Equal(Strings.GetVerificationInfoFail, tip);
+
+            WriteFileList(fileList, "update.zip", (new string('0', 64), package.Size));
+            Assert.False(AppConfig.sgCFG.Update(out tip));
+            Assert.Equal(Strings.GetLatestConfigurationFail, tip);
         }
 
         public void Dispose()
