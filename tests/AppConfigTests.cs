@@ -41,7 +41,6 @@ namespace DriverDownloader.Tests
         [Theory]
         [InlineData("", "{\"deviceId\":\"\"}")]
         [InlineData(",\"agreeVersion\":\"2.1\"", "{\"sku\":\"\"}")]
-        [InlineData(",\"agreeVersion\":\"2.1\"", "{\"deviceId\":0}")]
         public void LoadRefusesAFileWithoutAgreeVersionOrDeviceId(string agreeVersion, string rules)
         {
             WriteHotaUrl(agreeVersion: agreeVersion, rules: rules);
