@@ -42,7 +42,8 @@ namespace Stubs
         public HotaServer(string rootDir, string servicePath, string organization = ServiceOrganization)
         {
             this.rootDir = rootDir;
-            ca = CreateCertificate("HotaServer Test CA", null, organization);
+            // A name of its own, so that a chain never meets a CA that an earlier run left in the store.
+            ca = CreateCertificate("HotaServer Test CA " + Guid.NewGuid().ToString("N"), null, organization);
             using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
