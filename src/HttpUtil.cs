@@ -142,16 +142,24 @@ namespace DriverDownloader
                 return res;
             }
 
-            var readTask = requestTask.Result.Content.ReadAsStreamAsync();
-            readTask.Wait();
-
-            var res2 = CheckTask(readTask);
-            if(res2 != null)
+            // The body is read after the headers, so a connection that drops now fails here.
+            try
             {
-                return res2;
-            }
+                var readTask = requestTask.Result.Content.ReadAsStreamAsync();
+                readTask.Wait();
 
-            return ReadResponse(readTask.Result);
+                var res2 = CheckTask(readTask);
+                if(res2 != null)
+                {
+                    return res2;
+                }
+
+                return ReadResponse(readTask.Result);
+            }
+            catch
+            {
+                return HttpResult.Failed("an exception occurred during a request");
+            }
         }
 
         private static HttpClient GetHttpClient()
@@ -382,6 +390,14 @@ namespace DriverDownloader
                         if(!requestTask.Wait(5000)) // 判断请求是否超时
                         {
                             helper.completed?.Invoke(HttpResult.Failed("download time out"));
+                            return;
+                        }
+
+                        // An error status, such as not found, carries no package.
+                        HttpResult res = CheckResponse(requestTask.Result);
+                        if(res != null)
+                        {
+                            helper.completed?.Invoke(res);
                             return;
                         }
 

@@ -313,29 +313,30 @@ namespace DriverDownloader
                 return false;
             }
 
-            // Content is decoded as UTF-8.
-            using(StreamReader reader = new StreamReader(fileInfo.FullName, Encoding.UTF8))
+            // Content is decoded as UTF-8. Opening the file is inside the try, as a locked file
+            // fails there.
+            try
             {
-                try
+                using(StreamReader reader = new StreamReader(fileInfo.FullName, Encoding.UTF8))
                 {
                     content = reader.ReadToEnd();
                     return true;
                 }
-                catch(OutOfMemoryException)
-                {
-                    errMsg = "not enough memory to allocate buffer for returned string";
-                }
-                catch(IOException)
-                {
-                    errMsg = "file content reading exception";
-                }
-                catch
-                {
-                    errMsg = "file content reading failed";
-                }
-
-                return false;
             }
+            catch(OutOfMemoryException)
+            {
+                errMsg = "not enough memory to allocate buffer for returned string";
+            }
+            catch(IOException)
+            {
+                errMsg = "file content reading exception";
+            }
+            catch
+            {
+                errMsg = "file content reading failed";
+            }
+
+            return false;
         }
 
         /// <summary>
@@ -354,32 +355,33 @@ namespace DriverDownloader
                 return false;
             }
 
-            using(StreamWriter writer = new StreamWriter(filePath, append, Encoding.UTF8))
+            // Opening the file is inside the try, as a locked or read-only file fails there.
+            try
             {
-                try
+                using(StreamWriter writer = new StreamWriter(filePath, append, Encoding.UTF8))
                 {
                     writer.Write(content);
                     return true;
                 }
-                catch(ObjectDisposedException)
-                {
-                    errMsg = "stream released";
-                }
-                catch(NotSupportedException)
-                {
-                    errMsg = "buffer full";
-                }
-                catch(IOException)
-                {
-                    errMsg = "file write exception";
-                }
-                catch
-                {
-                    errMsg = "file write failed";
-                }
-
-                return false;
             }
+            catch(ObjectDisposedException)
+            {
+                errMsg = "stream released";
+            }
+            catch(NotSupportedException)
+            {
+                errMsg = "buffer full";
+            }
+            catch(IOException)
+            {
+                errMsg = "file write exception";
+            }
+            catch
+            {
+                errMsg = "file write failed";
+            }
+
+            return false;
         }
 
         public static bool CopyTo(string sourceFilePath, string targetFilePath, out string errMsg)
@@ -512,10 +514,10 @@ namespace DriverDownloader
                 return false;
             }
 
-            if(!fileInfo.Extension.Equals(".zip", StringComparison.OrdinalIgnoreCase)
-                && !fileInfo.Extension.Equals(".rar", StringComparison.OrdinalIgnoreCase))
+            // ZipFile reads zip alone, so a rar archive is refused before the target is touched.
+            if(!fileInfo.Extension.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                errMsg = "decompression only supports zip and rar formats";
+                errMsg = "decompression only supports zip format";
                 return false;
             }
 
@@ -587,6 +589,8 @@ namespace DriverDownloader
         {
             errMsg = "";
             DirectorySecurity ds = new DirectorySecurity();
+            // The parent's rules are not inherited, so only the two rules below apply.
+            ds.SetAccessRuleProtection(true, false);
             ds.AddAccessRule(new FileSystemAccessRule("Administrators", FileSystemRights.FullControl,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                 PropagationFlags.None, AccessControlType.Allow));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -157,7 +158,19 @@ namespace DriverDownloader
                 return false;
             }
 
-            if (!X509CertificateSubstring.TryParse(X509Certificate.CreateFromSignedFile(fileInfo.FullName), out X509CertificateSubstring xcs, out errMsg))
+            X509Certificate cert;
+            try
+            {
+                cert = X509Certificate.CreateFromSignedFile(fileInfo.FullName);
+            }
+            catch (CryptographicException)
+            {
+                errMsg = "the file is not signed";
+
+                return false;
+            }
+
+            if (!X509CertificateSubstring.TryParse(cert, out X509CertificateSubstring xcs, out errMsg))
             {
                 return false;
             }
@@ -169,7 +182,73 @@ namespace DriverDownloader
                 return false;
             }
 
-            return galvorioXcsList.Contains(xcs.cn) && galvorioXcsList.Contains(xcs.o);
+            return galvorioXcsList.Contains(xcs.cn) && galvorioXcsList.Contains(xcs.o) && IsFileSignatureTrusted(fileInfo.FullName, out errMsg);
+        }
+
+        /// <summary>
+        /// Verify the file's Authenticode signature (its body and its chain) through WinVerifyTrust.
+        /// </summary>
+        private static bool IsFileSignatureTrusted(string filePath, out string errMsg)
+        {
+            errMsg = "";
+            WinTrustFileInfo fileInfo = new WinTrustFileInfo() { pcwszFilePath = filePath };
+            WinTrustData trustData = new WinTrustData() { pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo))) };
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, trustData.pFile, false);
+                if (WinVerifyTrust(IntPtr.Zero, sgActionGenericVerifyV2, trustData) == 0)
+                {
+                    return true;
+                }
+
+                errMsg = "the signature of the file is not trusted";
+            }
+            catch
+            {
+                errMsg = "failed to verify the signature of the file";
+            }
+            finally
+            {
+                Marshal.DestroyStructure(trustData.pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(trustData.pFile);
+            }
+
+            return false;
+        }
+
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2
+        static Guid sgActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WinTrustData pWVTData);
+
+        // WINTRUST_FILE_INFO
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        class WinTrustFileInfo
+        {
+            public uint cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
+            public string pcwszFilePath;
+            public IntPtr hFile = IntPtr.Zero;
+            public IntPtr pgKnownSubject = IntPtr.Zero;
+        }
+
+        // WINTRUST_DATA: no UI, no revocation check (as IsChainTrusted), one file, no state kept.
+        [StructLayout(LayoutKind.Sequential)]
+        class WinTrustData
+        {
+            public uint cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData));
+            public IntPtr pPolicyCallbackData = IntPtr.Zero;
+            public IntPtr pSIPClientData = IntPtr.Zero;
+            public uint dwUIChoice = 2;
+            public uint fdwRevocationChecks = 0;
+            public uint dwUnionChoice = 1;
+            public IntPtr pFile;
+            public uint dwStateAction = 0;
+            public IntPtr hWVTStateData = IntPtr.Zero;
+            public IntPtr pwszURLReference = IntPtr.Zero;
+            public uint dwProvFlags = 0;
+            public uint dwUIContext = 0;
+            public IntPtr pSignatureSettings = IntPtr.Zero;
         }
 
         /// <summary>
@@ -191,7 +270,7 @@ namespace DriverDownloader
 
             try
             {
-                fs = new FileStream(fileInfo.FullName, FileMode.Open);
+                fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read);
                 fs.Position = 0;
 
                 string hashStr = BitConverter.ToString(SHA256.Create().ComputeHash(fs)).Replace("-", "").ToUpper();

@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
 using DriverDownloader;
 using DriverDownloader.Config;
 using DriverDownloader.Resources;
@@ -171,6 +175,11 @@ namespace DriverDownloader.Tests
             Assert.False(result.isSuccess);
             Assert.False(File.Exists(filePath));
 
+            // A package the service doesn't have: its error page is no download.
+            result = HttpUtil.Download(server.Address + "/missing/update.zip", filePath, null, null);
+            Assert.False(result.isSuccess);
+            Assert.False(File.Exists(filePath));
+
             // Offered only by its reserve link: the first address fails, the backup one checks.
             DriverInformation camera = infos[3];
             Assert.False(HttpUtil.Download(camera.gUrl, filePath, null, null).isSuccess);
@@ -188,6 +197,31 @@ namespace DriverDownloader.Tests
 
             Assert.False(result.isSuccess);
             Assert.Equal("failed to check certificate", result.errMsg);
+        }
+
+        [Fact]
+        public void PostJsonSyncFailsWhenTheBodyBreaksOff()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task serve = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    var reader = new StreamReader(stream);
+                    while (!string.IsNullOrEmpty(reader.ReadLine()))
+                    {
+                    }
+                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{\"status\""));
+                }
+            });
+
+            HttpResult result = HttpUtil.PostJsonSync($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/", null);
+
+            serve.Wait();
+            listener.Stop();
+            Assert.False(result.isSuccess);
         }
 
         [Fact]
@@ -210,6 +244,12 @@ namespace DriverDownloader.Tests
             Assert.Equal("<MachineTypeList/>", File.ReadAllText(Path.Combine(target, "config", "MachineTypeList.xml")));
             Assert.False(File.Exists(Path.Combine(target, "stale.txt")));
             Assert.False(IOUtil.Compress(dir, AppConfig.sgTemp.gDirPath + "\\AB12.rar", out _));
+
+            // A rar archive is refused before the target folder is emptied.
+            string rarPath = AppConfig.sgTemp.gDirPath + "\\AB12.rar";
+            File.WriteAllBytes(rarPath, new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x00 });
+            Assert.False(IOUtil.Uncompress(rarPath, target, out _, true));
+            Assert.True(File.Exists(Path.Combine(target, "DriverInstaller.exe")));
         }
 
         [Fact]
