@@ -29,7 +29,7 @@ namespace DriverDownloader
                 { "CN", "zh-CN" },
                 { "JP", "ja-JP" },
                 { "PH", "en-PH" },
-                { "MY", "my-MY" },
+                { "MY", "ms-MY" },
                 { "ID", "id-ID" },
                 { "TH", "th-TH" },
                 { "AE", "ar-AE" },

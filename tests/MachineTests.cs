@@ -24,6 +24,18 @@ namespace DriverDownloader.Tests
             Assert.Equal("DE", CountryCodeUtil.gCountryCode);
             Assert.Equal("de-DE", CountryCodeUtil.GetLanguageCountryCode());
             Assert.Equal("AB12", BiosUtil.GetModel());
+
+            string wmiFilePath = Path.Combine(System.AppContext.BaseDirectory, "wmi.txt");
+            string wmi = File.ReadAllText(wmiFilePath);
+            try
+            {
+                File.WriteAllText(wmiFilePath, wmi.Replace("[-]DE[_]", "[-]MY[_]"));
+                Assert.Equal("ms-MY", CountryCodeUtil.GetLanguageCountryCode());
+            }
+            finally
+            {
+                File.WriteAllText(wmiFilePath, wmi);
+            }
         }
 
         [Fact]
