@@ -440,7 +440,6 @@ namespace DriverDownloader
         private void ProcessNumber(string number)
         {
             // A '.' or exponent means Double. For example, "1.5" gives 1.5 and "2e3" gives 2000.
-            // Text that fails here also fails the integer parses and ends as Int 0.
             if (number.IndexOf('.') >= 0 || number.IndexOf('e') >= 0 || number.IndexOf('E') >= 0)
             {
                 if (Double.TryParse(number, NumberStyles.Any, CultureInfo.InvariantCulture, out var double_value))
@@ -452,7 +451,7 @@ namespace DriverDownloader
             }
 
             // Int is tried before Long. "3000000000" exceeds 2147483647 and becomes Long. Anything
-            // beyond the range of long becomes Int 0.
+            // beyond the range of long becomes Double; the tokenizer has checked that it is a number.
             if (Int32.TryParse(number, NumberStyles.Integer, CultureInfo.InvariantCulture, out var int_value))
             {
                 gToken = EJsonToken.Int;
@@ -467,8 +466,8 @@ namespace DriverDownloader
                 return;
             }
             
-            gToken = EJsonToken.Int;
-            gData = 0;
+            gToken = EJsonToken.Double;
+            gData = Double.Parse(number, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

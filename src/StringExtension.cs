@@ -6,7 +6,7 @@ namespace DriverDownloader
 {
     public static class StringExtension
     {
-        [DllImport("shlwapi", EntryPoint = "PathCanonicalize")]
+        [DllImport("shlwapi", EntryPoint = "PathCanonicalize", CharSet = CharSet.Unicode)]
         private static extern bool PathCanonicalize(StringBuilder lpszDst, string lpszSrc);
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Security;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 
@@ -33,7 +34,8 @@ namespace DriverDownloader
             {
                 try
                 {
-                    xmlContent = xmlContent.Replace("&", "&amp;");
+                    // Only a bare '&' is escaped; entity and character references stay.
+                    xmlContent = Regex.Replace(xmlContent, "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
                     output.LoadXml(xmlContent);
                     return true;
                 }

@@ -1,22 +1,43 @@
 /*
  * Stand-in for Windows' shlwapi.dll, built as libshlwapi.so for the tests: only
- * PathCanonicalize, which StringExtension.FormatPathEx calls. It resolves "." and ".." segments
- * between backslashes and copies the rest.
+ * PathCanonicalize, which StringExtension.FormatPathEx calls with UTF-16 strings (as
+ * PathCanonicalizeW). It resolves "." and ".." segments between backslashes and copies the rest.
  */
 #include <string.h>
 
 #define MAX_PATH 260
 
-int PathCanonicalize(char *dst, const char *src)
+typedef unsigned short wchar;
+
+static const wchar *find_backslash(const wchar *s)
 {
-    const char *segs[MAX_PATH];
+    for (; *s; s++) {
+        if (*s == '\\') {
+            return s;
+        }
+    }
+    return NULL;
+}
+
+static size_t length(const wchar *s)
+{
+    size_t n = 0;
+    while (s[n]) {
+        n++;
+    }
+    return n;
+}
+
+int PathCanonicalize(wchar *dst, const wchar *src)
+{
+    const wchar *segs[MAX_PATH];
     size_t lens[MAX_PATH];
     size_t count = 0, len = 0, i;
-    const char *seg = src;
+    const wchar *seg = src;
 
     for (;;) {
-        const char *end = strchr(seg, '\\');
-        size_t n = end ? (size_t)(end - seg) : strlen(seg);
+        const wchar *end = find_backslash(seg);
+        size_t n = end ? (size_t)(end - seg) : length(seg);
 
         if (n == 1 && seg[0] == '.') {
             /* the folder itself */
@@ -45,7 +66,7 @@ int PathCanonicalize(char *dst, const char *src)
         if (i > 0) {
             dst[len++] = '\\';
         }
-        memcpy(dst + len, segs[i], lens[i]);
+        memcpy(dst + len, segs[i], lens[i] * sizeof(wchar));
         len += lens[i];
     }
     dst[len] = '\0';
