@@ -168,6 +168,8 @@ namespace DriverDownloader
 
             }));
 
+            // Set before the thread starts, so that a CloseView right after this always ends the loop.
+            this.gTaskStatus = ETaskStatus.Running;
             new Thread(new ThreadStart(RefreshView)) { IsBackground = true }.Start();
         }
 
@@ -178,7 +180,6 @@ namespace DriverDownloader
         /// </summary>
         private void RefreshView()
         {
-            this.gTaskStatus = ETaskStatus.Running;
             DriverTip lastTip = gDriverTip.Copy();
 
             while (this.gTaskStatus == ETaskStatus.Running)

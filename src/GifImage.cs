@@ -85,18 +85,19 @@ namespace DriverDownloader
 
         private void LoadAnimation()
         {
-            // Duration.Automatic has no TimeSpan. In that case, or when the directory is missing,
-            // nothing loads and the previous frames and animation stay.
-            if (!Directory.Exists(Path) || !Duration.HasTimeSpan) return;
+            // Duration.Automatic has no TimeSpan. In that case, or when the directory is missing
+            // or empty, nothing loads and the previous frames and animation stay.
+            if (!Directory.Exists(Path) || Directory.GetFiles(Path).Length == 0 || !Duration.HasTimeSpan) return;
             PicPathList = Directory.GetFiles(Path);
-            // Steps through indexes 0 to N-1 over Duration, e.g. 10 files give indexes 0..9. An
-            // empty directory gives a range of 0 to -1.
+            // Steps through indexes 0 to N-1 over Duration, e.g. 10 files give indexes 0..9.
             MyAnimation = new Int32Animation(0, PicPathList.Length - 1, Duration)
             {
                 RepeatBehavior = RepeatCount <= 0 ? RepeatBehavior.Forever : new RepeatBehavior(RepeatCount),
                 FillBehavior = FillBehavior.HoldEnd
             };
             PicPathList = Directory.GetFiles(Path);
+            // A playing animation is replaced, so that its range fits the new files.
+            if (IsPlay) Play();
         }
 
         private void Play() => BeginAnimation(PicIndexProperty, MyAnimation);

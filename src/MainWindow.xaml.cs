@@ -228,22 +228,24 @@ namespace DriverDownloader
         /// </summary>
         private void SetSaveDirPath()
         {
-            var dialog = new FolderBrowserDialog();
-            if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+            using (var dialog = new FolderBrowserDialog())
             {
-                return;
-            }
+                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                {
+                    return;
+                }
 
-            var path = StringExtension.FormatPathEx(dialog.SelectedPath);
-            // The chosen folder always ends in "driverPKG". For example, "D:\tools" becomes
-            // "D:\tools\driverPKG", while "D:\DriverPkg" is kept as is because the comparison
-            // ignores case.
-            if (!path.EndsWith("\\driverPKG", StringComparison.OrdinalIgnoreCase))
-            {
-                path += "\\driverPKG";
-            }
+                var path = StringExtension.FormatPathEx(dialog.SelectedPath);
+                // The chosen folder always ends in "driverPKG". For example, "D:\tools" becomes
+                // "D:\tools\driverPKG", while "D:\DriverPkg" is kept as is because the comparison
+                // ignores case.
+                if (!path.EndsWith("\\driverPKG", StringComparison.OrdinalIgnoreCase))
+                {
+                    path += "\\driverPKG";
+                }
 
-            DownloadPath.Text = path;
+                DownloadPath.Text = path;
+            }
         }
 
         /// <summary>
