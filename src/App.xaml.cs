@@ -85,10 +85,11 @@ namespace DriverDownloader
         /// <returns></returns>
         private static bool CheckRegistryKey()
         {
+            RegistryKey rkSub = null;
             try
             {
                 RegistryKey rk = Registry.CurrentUser;
-                RegistryKey rkSub = rk.OpenSubKey(@"Software\Galvorio\DriverTools\sign", true);
+                rkSub = rk.OpenSubKey(@"Software\Galvorio\DriverTools\sign", true);
                 if (rkSub == null)
                 {
                     return false;
@@ -137,8 +138,6 @@ namespace DriverDownloader
                     {
                         RegistryKeys.AgreeVersion = rkSub.GetValue("agreeversion").ToString();
                     }
-
-                    rkSub.Close();
                 }
             }
             catch (Exception e)
@@ -146,6 +145,12 @@ namespace DriverDownloader
                 LogUtil.Error("The registry is occupied!");
                 UIUtil.ShowNoWarpTipsFormCenterScreen(DriverDownloader.Resources.Strings.VersionSetFail);
                 Application.Current.Shutdown();
+                return false;
+            }
+            finally
+            {
+                // Closed on every return, a missing value's included.
+                rkSub?.Close();
             }
             return true;
         }

@@ -106,6 +106,8 @@ namespace DriverDownloader
 	{
 		static ETaskStatus gTaskStatus = ETaskStatus.Idle;
 		static DownloadWindow gView;
+		// Stop's check and change, and the worker's return to Idle, are one step each.
+		static readonly object gLocker = new object();
 
 		public static void Start(DownloadCompletedDelegate completed, Window owner)
 		{
@@ -182,8 +184,13 @@ namespace DriverDownloader
 					// Runs on every exit, including a stop or no drivers. Status is Idle before
 					// completed runs, and completed runs on this worker thread.
 					gView.CloseView();
-					gTaskStatus = ETaskStatus.Idle;
-					completed?.Invoke(succeed, gView);
+					// This task's view: a new Start may replace gView once the status is Idle.
+					DownloadWindow view = gView;
+					lock (gLocker)
+					{
+						gTaskStatus = ETaskStatus.Idle;
+					}
+					completed?.Invoke(succeed, view);
 				}
 			})
 			{ IsBackground = true }.Start();
@@ -194,10 +201,13 @@ namespace DriverDownloader
 		/// </summary>
 		public static void Stop()
 		{
-			if (gTaskStatus == ETaskStatus.Running)
+			lock (gLocker)
 			{
-				gTaskStatus = ETaskStatus.Stoping;
-				LogUtil.Info("cancel downloading");
+				if (gTaskStatus == ETaskStatus.Running)
+				{
+					gTaskStatus = ETaskStatus.Stoping;
+					LogUtil.Info("cancel downloading");
+				}
 			}
 		}
 

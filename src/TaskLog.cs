@@ -31,11 +31,11 @@ namespace DriverDownloader
 		{
 			LogUtil.Info($"start log recording");
 
-			sgTaskGuid = Guid.NewGuid().ToString();
+			// The thread keeps the guid of its own Start, however late it begins.
+			string taskGuid = sgTaskGuid = Guid.NewGuid().ToString();
 			sgLastCheckTime = DateTime.Now;
 			new Thread(() =>
 			{
-				string taskGuid = sgTaskGuid;
 				while (taskGuid == sgTaskGuid)
 				{
 					Thread.Sleep(50);
@@ -43,7 +43,9 @@ namespace DriverDownloader
 					if (!LogUtil.Flush(out errMsg))
 					{
 						UIUtil.ShowNoWarpTipsFormCenterScreen(Resources.Strings.WriteLogFail);
-						System.Windows.Application.Current.Shutdown();
+						// Shutdown belongs to the UI thread; this logger ends here.
+						System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => System.Windows.Application.Current.Shutdown()));
+						break;
 					}
 
 					// 15 rounds of 200 ms give a flush about every 3 s.
