@@ -589,8 +589,6 @@ namespace DriverDownloader
         {
             errMsg = "";
             DirectorySecurity ds = new DirectorySecurity();
-            // The parent's rules are not inherited, so only the two rules below apply.
-            ds.SetAccessRuleProtection(true, false);
             ds.AddAccessRule(new FileSystemAccessRule("Administrators", FileSystemRights.FullControl,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                 PropagationFlags.None, AccessControlType.Allow));
