@@ -243,10 +243,10 @@ namespace DriverDownloader.Tests
             Assert.Equal("MZ installer", File.ReadAllText(Path.Combine(target, "DriverInstaller.exe")));
             Assert.Equal("<MachineTypeList/>", File.ReadAllText(Path.Combine(target, "config", "MachineTypeList.xml")));
             Assert.False(File.Exists(Path.Combine(target, "stale.txt")));
-            Assert.False(IOUtil.Compress(dir, AppConfig.sgTemp.gDirPath + "\\AB12.rar", out _));
+            string rarPath = AppConfig.sgTemp.gDirPath + "\\AB12.rar";
+            Assert.False(IOUtil.Compress(dir, rarPath, out _));
 
             // A rar archive is refused before the target folder is emptied.
-            string rarPath = AppConfig.sgTemp.gDirPath + "\\AB12.rar";
             File.WriteAllBytes(rarPath, new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x00 });
             Assert.False(IOUtil.Uncompress(rarPath, target, out _, true));
             Assert.True(File.Exists(Path.Combine(target, "DriverInstaller.exe")));
