@@ -32,20 +32,20 @@ namespace DriverDownloader
             // Button marks left-button down and up as handled, so the handlers named in XAML would
             // not run for them. Registering with handledEventsToo true keeps the pressed and
             // released images working.
-            this.MenuButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.MenuButton_MouseLeftButtonDown(s, (MouseButtonEventArgs)e)), true);
-            this.MenuButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.MenuButton_MouseLeftButtonUp(s, (MouseButtonEventArgs)e)), true);
+            this.MenuButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.MenuButton_MouseLeftButtonDown(s, e)), true);
+            this.MenuButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.MenuButton_MouseLeftButtonUp(s, e)), true);
 
-            this.HelpButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.HelpButton_MouseLeftButtonDown(s, (MouseButtonEventArgs)e)), true);
-            this.HelpButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.HelpButton_MouseLeftButtonUp(s, (MouseButtonEventArgs)e)), true);
+            this.HelpButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.HelpButton_MouseLeftButtonDown(s, e)), true);
+            this.HelpButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.HelpButton_MouseLeftButtonUp(s, e)), true);
 
-            this.AboutButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.AboutButton_MouseLeftButtonDown(s, (MouseButtonEventArgs)e)), true);
-            this.AboutButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.AboutButton_MouseLeftButtonUp(s, (MouseButtonEventArgs)e)), true);
+            this.AboutButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.AboutButton_MouseLeftButtonDown(s, e)), true);
+            this.AboutButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.AboutButton_MouseLeftButtonUp(s, e)), true);
 
-            this.MinButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.MinButton_MouseLeftButtonDown(s, (MouseButtonEventArgs)e)), true);
-            this.MinButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.MinButton_MouseLeftButtonUp(s, (MouseButtonEventArgs)e)), true);
+            this.MinButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.MinButton_MouseLeftButtonDown(s, e)), true);
+            this.MinButton.AddHandler(UIElement.MouseLeftButtonUpEvent, (MouseButtonEventHandler)((s, e) => this.MinButton_MouseLeftButtonUp(s, e)), true);
 
-            this.CloseButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.CloseButton_MouseLeftButtonDown(s, (MouseButtonEventArgs)e)), true);
-            this.CloseButton.AddHandler(UIElement.MouseLeftButtonUpEvent,   (MouseButtonEventHandler)((s, e) => this.CloseButton_MouseLeftButtonUp(s, (MouseButtonEventArgs)e)), true);
+            this.CloseButton.AddHandler(UIElement.MouseLeftButtonDownEvent, (MouseButtonEventHandler)((s, e) => this.CloseButton_MouseLeftButtonDown(s, e)), true);
+            this.CloseButton.AddHandler(UIElement.MouseLeftButtonUpEvent,   (MouseButtonEventHandler)((s, e) => this.CloseButton_MouseLeftButtonUp(s, e)), true);
         
             // CenterOwner only takes effect if Owner is set before the window is shown.
             this.Owner = owner;
@@ -237,17 +237,17 @@ namespace DriverDownloader
 
                 // 计算进度值
                 string tipSpeed = this.GetTipSize(speedBS) + "/s";
-                string sss = string.Empty;
+                string tipTime = string.Empty;
 
                 if (!bIsBuffer)
                 {
-                    sss = tipSpeed + ", " + Strings.ExpectedToTake + this.GetTipTime(timeRemainSecond);
+                    tipTime = tipSpeed + ", " + Strings.ExpectedToTake + this.GetTipTime(timeRemainSecond);
                 }
                 
                 // The bar runs in bytes from 0 to the total size, replacing the 0 to 100 range set
                 // in XAML.
-                double ratioMaxTip = (curTip.gTotalSize);
-                double ratioTip = (curTip.gTotalSize - curTip.gTotalRemainSize);
+                double ratioMaxTip = curTip.gTotalSize;
+                double ratioTip = curTip.gTotalSize - curTip.gTotalRemainSize;
                 long ratio = 0;
                 // Integer percent, e.g. 3,000 of 12,000 bytes done gives 25. A total under 1
                 // leaves 0.
@@ -289,7 +289,7 @@ namespace DriverDownloader
                     {
                         this.tbCurrent.Text = gDriverTip.gCurTip + "    " + Strings.CurrentlyDownload + " " + countTip;
                         this.tbPercent.Text = percentString;
-                        this.tbTime.Text = sss;
+                        this.tbTime.Text = tipTime;
                     }
                 }));
             }
@@ -303,25 +303,25 @@ namespace DriverDownloader
         /// </summary>
         private string GetTipSize(double size)
         {
-            double KB = size * 1.0 / 1024;
+            double KB = size / 1024;
             if (KB < 1)
             {
-                return "" + size.ToStringEx() + " " + Strings.Byte;
+                return size.ToStringEx() + " " + Strings.Byte;
             }
 
-            double MB = KB * 1.0 / 1024;
+            double MB = KB / 1024;
             if (MB < 1)
             {
-                return "" + KB.ToStringEx() + " " + Strings.KiloByte;
+                return KB.ToStringEx() + " " + Strings.KiloByte;
             }
 
-            double GB = MB * 1.0 / 1024;
+            double GB = MB / 1024;
             if (GB < 1)
             {
-                return "" + MB.ToStringEx(2) + " " + Strings.MegaByte;
+                return MB.ToStringEx(2) + " " + Strings.MegaByte;
             }
 
-            return "" + GB.ToStringEx(2) + " " + Strings.GigaByte;
+            return GB.ToStringEx(2) + " " + Strings.GigaByte;
         }
 
         /// <summary>
@@ -333,28 +333,28 @@ namespace DriverDownloader
         {
             if (time < 0)
             {
-                return Strings.GreaterThanOneDay + "";
+                return Strings.GreaterThanOneDay;
             }
 
-            double minute = time * 1.0 / 60;
+            double minute = time / 60;
             if (minute < 1)
             {
-                return "" + time.ToStringEx() + Strings.Second + "";
+                return time.ToStringEx() + Strings.Second;
             }
 
-            double hour = minute * 1.0 / 60;
+            double hour = minute / 60;
             if (hour < 1)
             {
-                return "" + minute.ToStringEx() + Strings.Minute + (time % 60).ToStringEx() + Strings.Second + "";
+                return minute.ToStringEx() + Strings.Minute + (time % 60).ToStringEx() + Strings.Second;
             }
 
-            double day = hour * 1.0 / 24;
+            double day = hour / 24;
             if (day < 1)
             {
-                return "" + hour.ToStringEx() + Strings.Hour + (minute % 60).ToStringEx() + Strings.Minute + (time % 60).ToStringEx() + Strings.Second + "";
+                return hour.ToStringEx() + Strings.Hour + (minute % 60).ToStringEx() + Strings.Minute + (time % 60).ToStringEx() + Strings.Second;
             }
 
-            return "" + Strings.GreaterThanOneDay + "";
+            return Strings.GreaterThanOneDay;
         }
         
         public void InitTip(int curIdx, double curTotalSize, string curTip)
