@@ -46,9 +46,9 @@ namespace DriverDownloader
 
         public static string GetMacAddress()
         {
-            using (ManagementClass objectSearcher = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+            using (ManagementClass adapterClass = new ManagementClass("Win32_NetworkAdapterConfiguration"))
             {
-                ManagementObjectCollection collection = objectSearcher.GetInstances();
+                ManagementObjectCollection collection = adapterClass.GetInstances();
                 if (collection == null)
                 {
                     return "";

@@ -94,9 +94,9 @@ namespace DriverDownloader
             GrsBaseInfoSetRegCountry(grsBaseInfo, regionCode);
             GrsBaseInfoSetIssueCountry(grsBaseInfo, regionCode);
 
-            IntPtr grsModelContext = GrsModuleContextCreate();
+            IntPtr grsModuleContext = GrsModuleContextCreate();
 
-            IntPtr grsClient = GrsClientCreateByContext(grsBaseInfo, grsModelContext);
+            IntPtr grsClient = GrsClientCreateByContext(grsBaseInfo, grsModuleContext);
 
             int error = GrsInit(grsClient);
 
@@ -120,7 +120,7 @@ namespace DriverDownloader
         /// </summary>
         public static bool IsGrsDllComplete()
         {
-            var currentDictionary = Directory.GetCurrentDirectory();
+            var currentDirectory = Directory.GetCurrentDirectory();
             var grsDllFileNameList = new List<string> { };
             grsDllFileNameList.Add("network-grs.dll");
             grsDllFileNameList.Add("zlib.dll");
@@ -132,7 +132,7 @@ namespace DriverDownloader
 
             foreach (string filename in grsDllFileNameList)
             {
-                if (!File.Exists(Path.Combine(currentDictionary, filename)))
+                if (!File.Exists(Path.Combine(currentDirectory, filename)))
                 {
                     LogUtil.Error(filename + " not exists, please check");
                     result = false;
