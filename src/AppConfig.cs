@@ -108,7 +108,7 @@ namespace DriverDownloader
 
                 // Only the presence of a string deviceId matters here, because Load overwrites its
                 // value.
-                if (!jsonRoot.ContainsKey("param") || !jsonRoot["param"].ContainsKey("rules") || !JsonObject.TryGetString(jsonRoot["param"]["rules"], "deviceId", out readError))
+                if (!jsonRoot.ContainsKey("param") || !jsonRoot["param"].ContainsKey("rules") || !JsonObject.TryGetString(jsonRoot["param"]["rules"], "deviceId", out _))
                 {
                     return null;
                 }
@@ -386,12 +386,12 @@ namespace DriverDownloader
                         {
                             // A missing attribute or a non-integer value throws and is reported as
                             // false.
-                            int id = Convert.ToInt32(xmlNode.Attributes["groupID"].Value);
+                            int groupID = Convert.ToInt32(xmlNode.Attributes["groupID"].Value);
                             int cmpid = Convert.ToInt32(n.Attributes["componentID"].Value);
-                            string pkgname = n.Attributes["packageName"].Value.ToString();
+                            string pkgname = n.Attributes["packageName"].Value;
                             // groupID must be positive and packageName non-empty. componentID is
                             // not range-checked.
-                            if (id <= 0 || pkgname.IsNullOrEmptyEx())
+                            if (groupID <= 0 || pkgname.IsNullOrEmptyEx())
                             {
                                 return false;
                             }
@@ -399,7 +399,7 @@ namespace DriverDownloader
                             {
                                 return false;
                             }
-                            this.gComponents[cmpid] = new ComponentInformation(id, cmpid, pkgname);
+                            this.gComponents[cmpid] = new ComponentInformation(groupID, cmpid, pkgname);
                         }
                         catch (Exception e)
                         {
