@@ -263,7 +263,7 @@ namespace DriverDownloader
                 return false;
             }
 
-            var path = DownloadPath.Text.ToString();
+            var path = DownloadPath.Text;
 
             // 1、压缩文件名是否能在输入的路径下通过指定型号创建文件
             if (!IOUtil.GetFileInfo(path + "\\" + typeDirName + ".zip", out var fileInfo, out error))
@@ -317,7 +317,7 @@ namespace DriverDownloader
                 {
                     // The text box belongs to the UI thread, so it is read inside Invoke; explorer
                     // is started outside it.
-                    path = DownloadPath.Text.ToString();
+                    path = DownloadPath.Text;
                     path = StringExtension.FormatPathEx(path);
                 });
                 Process.Start("explorer.exe", path);
