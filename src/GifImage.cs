@@ -95,7 +95,6 @@ namespace DriverDownloader
                 RepeatBehavior = RepeatCount <= 0 ? RepeatBehavior.Forever : new RepeatBehavior(RepeatCount),
                 FillBehavior = FillBehavior.HoldEnd
             };
-            PicPathList = Directory.GetFiles(Path);
             // A playing animation is replaced, so that its range fits the new files.
             if (IsPlay) Play();
         }
