@@ -445,8 +445,8 @@ namespace DriverDownloader
 			}
 
 			bool found = false;
-			string driverInforPack = AppConfig.sgTemp.gDirPath + "\\" + di.gAppName + ".zip";
-			using (ZipArchive archive = ZipFile.OpenRead(driverInforPack))
+			string packagePath = AppConfig.sgTemp.gDirPath + "\\" + di.gAppName + ".zip";
+			using (ZipArchive archive = ZipFile.OpenRead(packagePath))
 			{
 				foreach (ZipArchiveEntry entry in archive.Entries)
 				{
@@ -477,7 +477,7 @@ namespace DriverDownloader
 				return false;
 			}
 
-			if (IOUtil.DeleteFile(driverInforPack, out errMsg))
+			if (IOUtil.DeleteFile(packagePath, out errMsg))
 			{
 				LogUtil.Info($"succeed to delete {di.gAppName} package");
 			}
