@@ -66,8 +66,7 @@ namespace DriverDownloader
 
 		public static void Stop()
 		{
-			Guid guid = Guid.NewGuid();
-			sgTaskGuid = guid.ToString();
+			sgTaskGuid = Guid.NewGuid().ToString();
 			while (SgIsRunning)
 			{
 				Thread.Sleep(WAITTING_MILLISECONDS);
