@@ -202,7 +202,7 @@ namespace DriverDownloader
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser; ;
+                RegistryKey rk = Registry.CurrentUser;
                 RegistryKey rkSub = rk.OpenSubKey(@"Software\Galvorio\DriverTools\sign", true);
                 if (rkSub == null)
                 {
