@@ -51,9 +51,8 @@ namespace DriverDownloader
         /// <param name="boolean"></param>
         public void Write(bool boolean)
         {
-            AddNewline(true);
-            var str = boolean ? "true" : "false";
-            gWriter.Write(str);
+            AddSeparator(true);
+            gWriter.Write(boolean ? "true" : "false");
             // Clearing the flag makes the next entry in this container get a comma.
             gContext.gIsTargetValue = false;
         }
@@ -64,7 +63,7 @@ namespace DriverDownloader
         /// <param name="number"></param>
         public void Write(double number)
         {
-            AddNewline(true);
+            AddSeparator(true);
             
             string str = Convert.ToString(number, NumberFormatInfo.InvariantInfo);
             gWriter.Write(str);
@@ -85,9 +84,8 @@ namespace DriverDownloader
         /// <param name="number"></param>
         public void Write(int number)
         {
-            AddNewline(true);
-            string str = Convert.ToString(number, NumberFormatInfo.InvariantInfo);
-            gWriter.Write(str);
+            AddSeparator(true);
+            gWriter.Write(Convert.ToString(number, NumberFormatInfo.InvariantInfo));
             gContext.gIsTargetValue = false;
         }
         
@@ -97,9 +95,8 @@ namespace DriverDownloader
         /// <param name="number"></param>
         public void Write(long number)
         {
-            AddNewline(true);
-            string str = Convert.ToString(number, NumberFormatInfo.InvariantInfo);
-            gWriter.Write(str);
+            AddSeparator(true);
+            gWriter.Write(Convert.ToString(number, NumberFormatInfo.InvariantInfo));
             gContext.gIsTargetValue = false;
         }
 
@@ -109,7 +106,7 @@ namespace DriverDownloader
         /// <param name="str"></param>
         public void Write(string str)
         {
-            AddNewline(true);
+            AddSeparator(true);
             if (str == null)
             {
                 gWriter.Write("null");
@@ -127,7 +124,7 @@ namespace DriverDownloader
         /// </summary>
         public void WriteArrayStart()
         {
-            AddNewline(true);
+            AddSeparator(true);
             gWriter.Write("[");
             
             gContext =  new WriterContext();
@@ -140,7 +137,7 @@ namespace DriverDownloader
         public void WriteArrayEnd()
         {
             // Counts the entry but writes no comma before a closing bracket.
-            AddNewline(false);
+            AddSeparator(false);
             gContextStack.Pop();
             if (gContextStack.Count > 1)
             {
@@ -157,7 +154,7 @@ namespace DriverDownloader
         /// </summary>
         public void WriteObjectStart()
         {
-            AddNewline(true);
+            AddSeparator(true);
             gWriter.Write("{");
             
             gContext = new WriterContext();
@@ -169,7 +166,7 @@ namespace DriverDownloader
         /// </summary>
         public void WriteObjectEnd()
         {
-            AddNewline(false);
+            AddSeparator(false);
             gContextStack.Pop();
             if (gContextStack.Count > 1)
             {
@@ -185,18 +182,18 @@ namespace DriverDownloader
         /// <param name="propertyName"></param>
         public void WritePropertyName(string propertyName)
         {
-            AddNewline(true);
+            AddSeparator(true);
             AddStr(propertyName);
             gWriter.Write(':');
 
-            // The value that follows the colon must not get a comma, and AddNewline skips it.
+            // The value that follows the colon must not get a comma, and AddSeparator skips it.
             gContext.gIsTargetValue = true;
         }
 
         /// <summary>
-        /// 换行，加逗号
+        /// 计数，加逗号
         /// </summary>
-        private void AddNewline(bool addComma = true)
+        private void AddSeparator(bool addComma = true)
         {
             // A value right after its property name is neither counted nor preceded by a comma.
             if (gContext.gIsTargetValue)
