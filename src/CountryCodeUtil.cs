@@ -54,13 +54,11 @@ namespace DriverDownloader
 
         public static string GetCountry()
         {
-            string region = null;
-
             string subKey = "Control Panel\\International\\Geo";
 
             // Firmware wins. The current user's Geo "Name" registry value is used only when
             // firmware gives nothing. The result is null if neither has a value.
-            region = GetCountryFromBios();
+            string region = GetCountryFromBios();
             if (!string.IsNullOrWhiteSpace(region))
             {
                 return region;
