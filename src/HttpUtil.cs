@@ -148,10 +148,10 @@ namespace DriverDownloader
                 var readTask = requestTask.Result.Content.ReadAsStreamAsync();
                 readTask.Wait();
 
-                var res2 = CheckTask(readTask);
-                if(res2 != null)
+                var readRes = CheckTask(readTask);
+                if(readRes != null)
                 {
-                    return res2;
+                    return readRes;
                 }
 
                 return ReadResponse(readTask.Result);
@@ -423,16 +423,16 @@ namespace DriverDownloader
                             int n = 0;
                             while(!stop)
                             {
-                                Task<int> readTask2 = reader.ReadAsync(cache, 0, cache.Length);
+                                Task<int> chunkTask = reader.ReadAsync(cache, 0, cache.Length);
                                 // Each 4096-byte chunk must arrive within 3000 ms. A slow but
                                 // steady transfer can therefore run longer than any fixed total.
-                                if(!readTask2.Wait(3000))
+                                if(!chunkTask.Wait(3000))
                                 {
                                     helper.completed?.Invoke(HttpResult.Failed("download task time out"));
                                     return;
                                 }
 
-                                n = readTask2.Result;
+                                n = chunkTask.Result;
                                 if(n == 0)
                                 {
                                     break;
