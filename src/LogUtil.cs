@@ -78,15 +78,15 @@ namespace DriverDownloader
 
                     // For example, a 49 MB file plus a 2 MB buffer reaches the 50 MB limit. The
                     // file is then backed up and overwritten instead of appended to.
-                    bool check = fileInfo.Length + sb.Length >= MAX_CACHE_LENGTH; // append参数设置规则
-                    if(check)
+                    bool overwrite = fileInfo.Length + sb.Length >= MAX_CACHE_LENGTH; // append参数设置规则
+                    if(overwrite)
                     {
-                        // If the backup fails, check becomes false and the log keeps growing by
+                        // If the backup fails, overwrite becomes false and the log keeps growing by
                         // appending.
-                        check = IOUtil.CopyTo(logPath, logBakPath, out string errMsg2); // 备份失败时继续追加
+                        overwrite = IOUtil.CopyTo(logPath, logBakPath, out _); // 备份失败时继续追加
                     }
 
-                    if(IOUtil.WriteContent(logPath, sb.ToString(), out errMsg, !check))
+                    if(IOUtil.WriteContent(logPath, sb.ToString(), out errMsg, !overwrite))
                     {
                         // The buffer is cleared only after a successful write. Failed entries stay
                         // for the next Flush.
