@@ -20,7 +20,7 @@ namespace DriverDownloader
     public partial class MainWindow : Window
     {
         private List<DirectoryInfo> gTypeDirInfos = new List<DirectoryInfo>();  // 型号文件夹的所有路径
-        private Dictionary<string, DirectoryInfo> gOverseaMachineListMap = new Dictionary<string, DirectoryInfo>();
+        private Dictionary<string, DirectoryInfo> gTypeDirInfoMap = new Dictionary<string, DirectoryInfo>();
         private HashSet<string> gOverseaMachineTypeList = new HashSet<string>();    // 国外型号集合
         public MainWindow()
         {
@@ -150,7 +150,7 @@ namespace DriverDownloader
         private void InitTypeList()
         {
             LoadTypeDirInfos();
-            gOverseaMachineListMap.Clear();
+            gTypeDirInfoMap.Clear();
             InitOverseaMachineList();
             // An empty set ends the program even in the CN market, where the model list itself
             // does not depend on the config; Shutdown does not return early, so the rest of this
@@ -177,7 +177,7 @@ namespace DriverDownloader
                 // The display name is the map key and the combo item, so two folders giving the
                 // same display name make Add throw. The download handler relies on every item in
                 // cbTypes being a key here.
-                gOverseaMachineListMap.Add(typeName, item);
+                gTypeDirInfoMap.Add(typeName, item);
                 this.cbTypes.Items.Add(typeName); // 每个型号的名称是文件夹名型号(型号中文名)
 
                 // 选中当前型号
@@ -576,7 +576,7 @@ namespace DriverDownloader
                 return;
             }
 
-            var typeDirInfo = gOverseaMachineListMap[this.cbTypes.SelectedItem as string];
+            var typeDirInfo = gTypeDirInfoMap[this.cbTypes.SelectedItem as string];
             // (1)是否被手动修改
             if (!Directory.Exists(typeDirInfo.FullName))
             {
